@@ -9,7 +9,10 @@ namespace MatrixOnGo.Services;
 
 public class UpdateChecker
 {
-    private const string VersionCheckUrl = "https://mobileapp.example/matrixinternalweb/version.json";
+    private const string DefaultVersionCheckUrl = "https://mobileapp.example/matrixinternalweb/version.json";
+
+    // Preferences key "VersionCheckUrl" points the check at another server.
+    private static string VersionCheckUrl => Preferences.Get("VersionCheckUrl", DefaultVersionCheckUrl);
 
     private static readonly HttpClient httpClient = new HttpClient();
 

@@ -19,6 +19,7 @@ namespace MatrixOnGo.Platforms.Android.Handlers
         protected override void ConnectHandler(global::Android.Webkit.WebView platformView)
         {
             base.ConnectHandler(platformView);
+            platformView.SetWebViewClient(new MatrixOnGo.Platforms.Android.WebClients.ErrorReportingWebViewClient(this));
 
             // Enable cookies
             var cookieManager = CookieManager.Instance;
