@@ -87,8 +87,8 @@ internal sealed class PhoneNetwork : IConnectivity
 
 internal sealed class PhoneFileSystem(string folder) : IFileSystem
 {
-    public string AppDataDirectory => Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
-    public string CacheDirectory => Directory.CreateDirectory(Path.Combine(folder, "cache")).FullName;
+    public string AppDataDirectory { get; } = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+    public string CacheDirectory { get; } = Directory.CreateDirectory(Path.Combine(folder, "cache")).FullName;
     public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
     public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
 }

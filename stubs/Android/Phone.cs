@@ -28,7 +28,7 @@ public static class Phone
     public static Page Page => ((ControlsWindow)_window).Page;
     public static Android.Webkit.WebView WebView { get; private set; }
     public static AlertArguments Alert { get; private set; }
-    internal static List<(BroadcastReceiver Receiver, IntentFilter Filter)> Receivers { get; } = new();
+    public static List<(BroadcastReceiver Receiver, IntentFilter Filter)> Receivers { get; } = new();
 
     public static void Main()
     {
