@@ -120,7 +120,7 @@ public class CookieManager : Java.Lang.Object
 
     private Dictionary<string, (string Value, bool Persistent)> Cookies(string url)
     {
-        string host = new System.Uri(url).Host;
+        string host = System.Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.Host : "";
         return _jar.TryGetValue(host, out var cookies) ? cookies : _jar[host] = new();
     }
 

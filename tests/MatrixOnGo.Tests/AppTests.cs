@@ -91,25 +91,16 @@ public class UpdateAndCrashLogTests : PhoneTest
 {
     private const string StoreOpened = "opened https://play.google.com/store/apps/details?id=com.example.matrixongo";
 
-    [Fact]
-    public void ANewerVersionOffersTheUpdateAndUpdateOpensTheStore()
+    [Theory]
+    [InlineData("false", "Update Available", "Update", "Later")]
+    [InlineData("true", "Update Required", null, "Update")]
+    public void ANewerVersionOffersTheUpdateAndUpdateOpensTheStore(string force, string title, string? accept, string cancel)
     {
-        using var server = new LocalServer(200, """{"LatestVersion": "1.2.0", "ForceUpdate": false}""");
+        using var server = new LocalServer(200, $$"""{"LatestVersion": "1.2.0", "ForceUpdate": {{force}}}""");
         Start(server.Url);
 
         Assert.True(Phone.Settle(() => Phone.Alert != null, 5000));
-        Assert.Equal(("Update Available", "Update", "Later"), (Phone.Alert.Title, Phone.Alert.Accept, Phone.Alert.Cancel));
-        Assert.Contains(StoreOpened, Run("tap Update"));
-    }
-
-    [Fact]
-    public void AForcedUpdateOffersOnlyUpdateAndOpensTheStore()
-    {
-        using var server = new LocalServer(200, """{"LatestVersion": "2.0", "ForceUpdate": true}""");
-        Start(server.Url);
-
-        Assert.True(Phone.Settle(() => Phone.Alert != null, 5000));
-        Assert.Equal(("Update Required", null, "Update"), (Phone.Alert.Title, Phone.Alert.Accept, Phone.Alert.Cancel));
+        Assert.Equal((title, accept, cancel), (Phone.Alert.Title, Phone.Alert.Accept, Phone.Alert.Cancel));
         Assert.Contains(StoreOpened, Run("tap Update"));
     }
 
