@@ -38,7 +38,7 @@ namespace Microsoft.Maui
             base.OnCreate(savedInstanceState);
             var context = new PhoneContext(IPlatformApplication.Current.Services);
             _window = IPlatformApplication.Current.Application.CreateWindow(new Microsoft.Maui.ActivationState(context));
-            Phone.Show(this, _window, context);
+            Phone.Show(_window, context);
         }
 
         protected override void OnPostCreate(Bundle savedInstanceState) => _window.Created();

@@ -137,9 +137,9 @@ public static class Phone
                 receiver.OnReceive(Activity, intent);
     });
 
-    internal static void Show(Activity activity, IWindow window, IMauiContext context)
+    internal static void Show(IWindow window, IMauiContext context)
     {
-        (Activity, _window) = (activity, window);
+        _window = window;
         foreach (var (handler, view) in new (IElementHandler, IElement)[] { (new WindowHandler(), window), (new PageHandler(), Page) })
         {
             handler.SetMauiContext(context);
