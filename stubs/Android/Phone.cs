@@ -21,12 +21,13 @@ public static class Phone
     private static BlockingCollection<Action> _mainQueue = new();
     private static int _mainThread, _pending;
     private static IWindow _window;
+    private static Microsoft.Maui.Controls.WebView _webView;
 
     public static TextWriter Out { get; set; } = Console.Out;
     public static string Folder { get; private set; }
     public static Activity Activity { get; private set; }
     public static Page Page => ((ControlsWindow)_window).Page;
-    public static Android.Webkit.WebView WebView { get; private set; }
+    public static Android.Webkit.WebView WebView => (Android.Webkit.WebView)_webView.Handler.PlatformView;
     public static AlertArguments Alert { get; private set; }
     public static List<(BroadcastReceiver Receiver, IntentFilter Filter)> Receivers { get; } = new();
 
@@ -49,7 +50,7 @@ public static class Phone
         Directory.CreateDirectory(Folder);
         _mainThread = Environment.CurrentManagedThreadId;
         _mainQueue = new();
-        (Alert, WebView, CookieManager.Instance, DownloadManager.Instance) = (null, null, new(), new());
+        (Alert, CookieManager.Instance, DownloadManager.Instance) = (null, new(), new());
         Receivers.Clear();
         Essentials.Install(Folder);
 
@@ -145,8 +146,8 @@ public static class Phone
             handler.SetMauiContext(context);
             handler.SetVirtualView(view);
         }
-        var webView = Shown(Page, all: true).OfType<Microsoft.Maui.Controls.WebView>().Single();
-        WebView = (Android.Webkit.WebView)webView.ToHandler(context).PlatformView;
+        _webView = Shown(Page, all: true).OfType<Microsoft.Maui.Controls.WebView>().Single();
+        _webView.ToHandler(context);
     }
 
     internal static Task<bool> OnAlert(AlertArguments alert)
@@ -183,10 +184,9 @@ public static class Phone
     public static string State()
     {
         var shown = Shown(Page).ToList();
-        var webView = Shown(Page, all: true).OfType<Microsoft.Maui.Controls.WebView>().Single();
         var texts = shown.OfType<Label>().Select(l => $"\"{l.Text?.Replace("\n", "\\n")}\"").Concat(shown.OfType<Button>().Select(b => $"[{b.Text}]")).ToList();
         return $"screen: {Page.GetType().Name}" +
-               $" | web view {(shown.Contains(webView) ? "shown" : "hidden")} {WebView.Url} cookies \"{CookieManager.Instance.GetCookie(WebView.Url)}\"" +
+               $" | web view {(shown.Contains(_webView) ? "shown" : "hidden")} {WebView.Url} cookies \"{CookieManager.Instance.GetCookie(WebView.Url)}\"" +
                $" | loading {(shown.OfType<ActivityIndicator>().Any() ? "on" : "off")}" +
                $" | refreshing {(shown.OfType<RefreshView>().Any(r => r.IsRefreshing) ? "on" : "off")}" +
                $" | error screen {(texts.Count == 0 ? "hidden" : "shown " + string.Join(" ", texts))}";
