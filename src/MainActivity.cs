@@ -15,6 +15,8 @@ namespace MatrixOnGo;
 [Activity(Theme = "@style/Maui.SplashTheme", MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density, LaunchMode = LaunchMode.SingleTop)]
 public class MainActivity : MauiAppCompatActivity
 {
+    private readonly MatrixOnGo.Platforms.Android.Handlers.DownloadCompleteReceiver _downloadReceiver = new();
+
     protected override void OnCreate(Bundle savedInstanceState)
     {
         base.OnCreate(savedInstanceState);
@@ -28,9 +30,15 @@ public class MainActivity : MauiAppCompatActivity
         // From API 33 on, a runtime receiver has to declare its export flag; NotExported keeps
         // other apps from sending it this broadcast.
         if ((int)Build.VERSION.SdkInt >= 33)
-            RegisterReceiver(new MatrixOnGo.Platforms.Android.Handlers.DownloadCompleteReceiver(), filter, ReceiverFlags.NotExported);
+            RegisterReceiver(_downloadReceiver, filter, ReceiverFlags.NotExported);
         else
-            RegisterReceiver(new MatrixOnGo.Platforms.Android.Handlers.DownloadCompleteReceiver(), filter);
+            RegisterReceiver(_downloadReceiver, filter);
     }
 
+    protected override void OnDestroy()
+    {
+        // Each created activity removes the receiver that its OnCreate registered.
+        UnregisterReceiver(_downloadReceiver);
+        base.OnDestroy();
+    }
 }

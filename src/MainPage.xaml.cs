@@ -73,6 +73,12 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        // OnDisappearing removes the handlers, so a page that appears again registers them anew.
+        if (!WeakReferenceMessenger.Default.IsRegistered<ErrorMessage>(this))
+        {
+            WeakReferenceMessenger.Default.Register<ErrorMessage>(this, HandleWebViewError);
+            Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
+        }
         await HandleAppearingAsync();
     }
 

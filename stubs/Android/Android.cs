@@ -1,7 +1,8 @@
 // Stand-in for the Android SDK (Mono.Android and AndroidX are not served here): only the types and
 // members that the app calls. What they do is real on the stand-in phone (StandInPhone.Phone):
 // activities and their lifecycle, broadcasts to registered receivers, toasts and started
-// activities printed, a viewer lookup over the phone's installed viewers.
+// activities printed (an intent may not carry a file:// URI out of the app), a viewer lookup over
+// the phone's installed viewers.
 #nullable disable
 using System.Reflection;
 using StandInPhone;
@@ -33,6 +34,8 @@ namespace Android.Runtime
 namespace Android.OS
 {
     public class Bundle : Java.Lang.Object { }
+
+    public class FileUriExposedException(string message) : Exception(message);
 
     // The phone is Android 9 (API 28), as OperatingSystem.IsAndroidVersionAtLeast(29) is false here.
     public enum BuildVersionCodes { P = 28 }
@@ -128,14 +131,23 @@ namespace Android.Content
 
         public object GetSystemService(string name) => name == DownloadService ? Android.App.DownloadManager.Instance : null;
 
-        public void StartActivity(Intent intent) =>
+        /// <summary>
+        /// As on Android 7 and later, an intent that carries a file:// URI may not leave the app.
+        /// </summary>
+        public void StartActivity(Intent intent)
+        {
+            if (intent.Data?.ToString().StartsWith("file:") == true)
+                throw new Android.OS.FileUriExposedException($"{intent.Data} exposed beyond app through Intent.getData()");
             Phone.Print($"activity started: {intent} by {intent.ResolveActivity(PackageManager)}");
+        }
 
         public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter, ReceiverFlags flags = ReceiverFlags.Exported)
         {
             Phone.Receivers.Add((receiver, filter));
             return null;
         }
+
+        public void UnregisterReceiver(BroadcastReceiver receiver) => Phone.Receivers.RemoveAll(r => r.Receiver == receiver);
 
         /// <summary>
         /// Delivered on the main thread to each receiver registered for the intent's action.
@@ -240,7 +252,7 @@ namespace Android.App
 
     /// <summary>
     /// The phone calls the lifecycle in Android's order: Launch on start, Sleep and Wake for the
-    /// app going to the background and coming back, Destroy when the user quits.
+    /// app going to the background and coming back, Destroy when the user quits or relaunches.
     /// </summary>
     public class Activity : Android.Content.Context
     {

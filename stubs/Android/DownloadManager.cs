@@ -1,7 +1,7 @@
 // Stand-in for Android's DownloadManager: each request's URL is fetched for real with HttpClient
 // and the request's headers, saved where the request says under the phone's folder, and announced
 // by the completed notification and the DOWNLOAD_COMPLETE broadcast; a failed fetch ends as a
-// failed download.
+// failed download. A finished file is handed to other apps by its content:// URI.
 #nullable disable
 using System.Collections.Concurrent;
 using Android.Content;
@@ -36,6 +36,13 @@ public class DownloadManager : Java.Lang.Object
         Phone.Track(FetchAsync(id, row, request));
         return id;
     }
+
+    /// <summary>
+    /// A content:// URI that a viewer may be granted to read, for a download that has succeeded;
+    /// else null.
+    /// </summary>
+    public Android.Net.Uri GetUriForDownloadedFile(long id) =>
+        _downloads.TryGetValue(id, out var row) && (int)row[0] == (int)DownloadStatus.Successful ? Android.Net.Uri.Parse($"content://downloads/all_downloads/{id}") : null;
 
     public ICursor InvokeQuery(Query query) =>
         new Cursor(query.Ids.Where(_downloads.ContainsKey).Select(id => _downloads[id]).ToList());

@@ -54,13 +54,20 @@ public static class Phone
         Receivers.Clear();
         Essentials.Install(Folder);
 
-        var types = typeof(Phone).Assembly.GetTypes();
-        var application = (Android.App.Application)Activator.CreateInstance(types.Single(t => t.IsDefined(typeof(ApplicationAttribute))), IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
+        var application = (Android.App.Application)Activator.CreateInstance(typeof(Phone).Assembly.GetTypes().Single(t => t.IsDefined(typeof(ApplicationAttribute))), IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
         application.OnCreate();
-        Activity = (Activity)Activator.CreateInstance(types.Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
-        Activity.Launch();
+        Launch();
         Settle();
         PrintState();
+    }
+
+    /// <summary>
+    /// The launcher starts a new MainLauncher activity in the running process.
+    /// </summary>
+    private static void Launch()
+    {
+        Activity = (Activity)Activator.CreateInstance(typeof(Phone).Assembly.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
+        Activity.Launch();
     }
 
     /// <summary>
@@ -82,13 +89,18 @@ public static class Phone
                 break;
             case "sleep": Activity.Sleep(); break;
             case "resume": Activity.Wake(); break;
+            case "relaunch":
+                Activity.Destroy();
+                Settle();
+                Launch();
+                break;
             case "quit":
                 Activity.Destroy();
                 Settle();
                 Print("app closed");
                 return false;
             default:
-                Print("commands: open URL | pull | tap TEXT | network on|off | cookie NAME=VALUE | download URL MIME [CONTENT-DISPOSITION] | sleep | resume | quit");
+                Print("commands: open URL | pull | tap TEXT | network on|off | cookie NAME=VALUE | download URL MIME [CONTENT-DISPOSITION] | sleep | resume | relaunch | quit");
                 return true;
         }
         Settle();

@@ -59,6 +59,19 @@ public class PortalPageTests : PhoneTest
 
         Assert.Contains("error screen hidden", Run("tap Try Again"));
     }
+
+    [Fact]
+    public void AfterARelaunchTheLostNetworkAndWebViewErrorsAreStillHandled()
+    {
+        Start();
+        Run("relaunch");
+
+        Assert.Contains("alert: Warning: Internet access has been lost. [OK]", Run("network off"));
+        Run("tap OK", "network on");
+        Phone.WebView.Client.OnReceivedError(Phone.WebView, new Request(Android.Net.Uri.Parse(Portal), false), new WebResourceError("net::ERR_CONNECTION_RESET"));
+        Phone.Settle();
+        Assert.Contains("error screen shown \"Failed to load content\\nnet::ERR_CONNECTION_RESET\"", Phone.State());
+    }
 }
 
 public class CookieTests : PhoneTest
@@ -142,8 +155,7 @@ public class DownloadTests : PhoneTest
         Assert.Equal("auth=xyz", Assert.Single(server.Cookies));
         Assert.Contains("toast: Download Started..", output);
         Assert.Contains("notification: File Download: Business Canvas V1.pdf: Download complete", output);
-        Assert.Contains("activity started: android.intent.action.VIEW file://", output);
-        Assert.Contains("/Download/Business%20Canvas%20V1.pdf (application/pdf) by viewer/application/pdf", output);
+        Assert.Contains("activity started: android.intent.action.VIEW content://downloads/all_downloads/1 (application/pdf) by viewer/application/pdf", output);
     }
 
     [Fact]

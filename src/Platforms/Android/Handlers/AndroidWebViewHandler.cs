@@ -190,8 +190,8 @@ namespace MatrixOnGo.Platforms.Android.Handlers
                     if (start < contentDisposition.Length && contentDisposition[start] == '"')
                         start++;
 
-                    // Stop at semicolon, quote, or apostrophe
-                    int end = contentDisposition.IndexOfAny(new[] { ';', '"', '\'' }, start);
+                    // Stop at semicolon or quote
+                    int end = contentDisposition.IndexOfAny(new[] { ';', '"' }, start);
                     if (end < 0) end = contentDisposition.Length;
 
                     // Safe substring
@@ -320,7 +320,9 @@ namespace MatrixOnGo.Platforms.Android.Handlers
 
             if (!string.IsNullOrEmpty(fileUriString))
             {
-                var fileUri = global::Android.Net.Uri.Parse(fileUriString);
+                // A file:// URI may not be passed to another app, so the viewer gets the
+                // download's content:// URI.
+                var fileUri = manager.GetUriForDownloadedFile(downloadId);
                 if (fileUri != null)
                 {
                     OpenDownloadedFile(context, fileUri, mimeType ?? "*/*");
