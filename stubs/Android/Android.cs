@@ -148,16 +148,6 @@ namespace Android.Content
         }
 
         public void UnregisterReceiver(BroadcastReceiver receiver) => Phone.Receivers.RemoveAll(r => r.Receiver == receiver);
-
-        /// <summary>
-        /// Delivered on the main thread to each receiver registered for the intent's action.
-        /// </summary>
-        public void SendBroadcast(Intent intent) => Phone.Post(() =>
-        {
-            foreach (var (receiver, filter) in Phone.Receivers.ToList())
-                if (filter.Action == intent.Action)
-                    receiver.OnReceive(this, intent);
-        });
     }
 
     public abstract class BroadcastReceiver : Java.Lang.Object

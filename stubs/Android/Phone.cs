@@ -143,6 +143,9 @@ public static class Phone
         return true;
     }
 
+    /// <summary>
+    /// Delivered on the main thread to each receiver registered for the intent's action.
+    /// </summary>
     internal static void Broadcast(Intent intent) => Post(() =>
     {
         foreach (var (receiver, filter) in Receivers.ToList())
