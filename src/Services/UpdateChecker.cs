@@ -34,7 +34,7 @@ public class UpdateChecker
             if (latestVersion > currentVersion)
             {
                 // Show dialog on main thread
-                await ShowForceUpdateDialog(versionInfo.ForceUpdate);
+                await ShowUpdateDialog(versionInfo.ForceUpdate);
             }
         }
         catch (Exception)
@@ -42,7 +42,7 @@ public class UpdateChecker
         }
     }
 
-    private static async Task ShowForceUpdateDialog(bool ForceUpdate)
+    private static async Task ShowUpdateDialog(bool forceUpdate)
     {
         // With no main page yet there is nothing to host the alert, and the update prompt is
         // dropped for this run.
@@ -50,7 +50,7 @@ public class UpdateChecker
         {
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
-                if (ForceUpdate)
+                if (forceUpdate)
                 {
                     // Force update - only show Update button
                     await Application.Current.MainPage.DisplayAlert(
