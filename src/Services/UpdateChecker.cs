@@ -81,10 +81,7 @@ public class UpdateChecker
 
     private static async Task OpenStoreAsync()
     {
-        string url;
-        url = "https://play.google.com/store/apps/details?id=com.example.matrixongo";
-
-        await Launcher.OpenAsync(url);
+        await Launcher.OpenAsync("https://play.google.com/store/apps/details?id=com.example.matrixongo");
     }
 
     /// <summary>
