@@ -29,7 +29,7 @@ public class MainActivity : MauiAppCompatActivity
 
         // From API 33 on, a runtime receiver has to declare its export flag; NotExported keeps
         // other apps from sending it this broadcast.
-        if ((int)Build.VERSION.SdkInt >= 33)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
             RegisterReceiver(_downloadReceiver, filter, ReceiverFlags.NotExported);
         else
             RegisterReceiver(_downloadReceiver, filter);

@@ -38,7 +38,7 @@ namespace Android.OS
     public class FileUriExposedException(string message) : Exception(message);
 
     // The phone is Android 9 (API 28), as OperatingSystem.IsAndroidVersionAtLeast(29) is false here.
-    public enum BuildVersionCodes { P = 28 }
+    public enum BuildVersionCodes { Lollipop = 21, P = 28, Tiramisu = 33, UpsideDownCake = 34 }
 
     public static class Build
     {

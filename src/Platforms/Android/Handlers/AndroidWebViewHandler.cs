@@ -32,7 +32,7 @@ namespace MatrixOnGo.Platforms.Android.Handlers
             }
 
             // Enable file access for downloads
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 34)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.UpsideDownCake)
             {
                 platformView.Settings.AllowContentAccess = true;
                 platformView.Settings.AllowFileAccess = true;
@@ -43,7 +43,7 @@ namespace MatrixOnGo.Platforms.Android.Handlers
             }
 
             // Flush cookies
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 21 && cookieManager != null)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop && cookieManager != null)
             {
                 cookieManager.Flush();
             }
